@@ -80,12 +80,12 @@ namespace ServiceInstallUtil
                 // exctract extension from executeable file name
                 FileInfo info = new FileInfo(binaryFileName);
                 // FileInfo.Extension includes the dot. For example, C:\App\Svc.exe gives .exe, and
-                // the next step turns the path into C:\APP\SVC.INSTALLLOG, which still names the
-                // same file because Windows paths are not case-sensitive.
+                // the next step turns the path into C:\App\Svc.InstallLog, keeping its case so that
+                // it names the file on a case-sensitive file system too.
                 string ext = info.Extension;
 
                 // generate install log file path and name using extention of executeable
-                logFilePath = binaryFileName.ToUpper().Replace(ext.ToUpper(), extension.ToUpper());
+                logFilePath = Path.ChangeExtension(binaryFileName, extension);
 
                 // A missing log file simply means there is nothing to do; it is not treated as an
                 // error.

@@ -41,3 +41,25 @@ namespace Fenriren.MSI
         Reserved = 3,
     }
 }
+
+namespace Fenriren.MSI
+{
+    public enum MSIError
+    {
+        Success = 0,
+        InstallFailure = 1603,
+    }
+
+    public enum MsiResult
+    {
+        OK = 0,
+    }
+
+    public enum InstallState
+    {
+        Unknown = -1,
+        Absent = 2,
+        Local = 3,
+        Source = 4,
+    }
+}
