@@ -5,8 +5,6 @@ using System.IO;
 using BuildLib;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Toolkit.Tests
 {
     public class BuildLibTests
