@@ -22,7 +22,7 @@ namespace ServiceInstallHost
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         static extern uint MsiOpenPackageW(string packagePath, out uint install);
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
-        public static extern uint MsiSetComponentStateW(uint install, string component, InstallState state);
+        static extern uint MsiSetComponentStateW(uint install, string component, InstallState state);
         [DllImport("msi.dll")]
         public static extern uint MsiCloseHandle(uint handle);
 

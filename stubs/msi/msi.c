@@ -132,7 +132,14 @@ UINT MsiOpenPackageW(const WCHAR *path, UINT *handle)
     s->db = db;
     s->properties = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, g_free);
     s->components = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, NULL);
-    LibmsiQuery *q = libmsi_query_new(db, "SELECT `Property`, `Value` FROM `Property`", NULL);
+    /* Asked of _Tables first: libmsi warns of a query on a table that the package lacks. */
+    LibmsiQuery *tables = libmsi_query_new(db, "SELECT `Name` FROM `_Tables` WHERE `Name` = 'Property'", NULL);
+    LibmsiRecord *table = tables && libmsi_query_execute(tables, NULL, NULL) ? libmsi_query_fetch(tables, NULL) : NULL;
+    LibmsiQuery *q = table ? libmsi_query_new(db, "SELECT `Property`, `Value` FROM `Property`", NULL) : NULL;
+    if (table)
+        g_object_unref(table);
+    if (tables)
+        g_object_unref(tables);
     if (q && libmsi_query_execute(q, NULL, NULL)) {
         LibmsiRecord *r;
         while ((r = libmsi_query_fetch(q, NULL))) {

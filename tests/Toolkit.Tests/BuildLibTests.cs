@@ -22,9 +22,15 @@ namespace Toolkit.Tests
         [Fact]
         public void SerializerWritesAndReadsDefinitions()
         {
+            // The test host's first argument is a switch, so the file is BuildData.xml in the
+            // current folder.
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
             CBuildSerializer serializer = new CBuildSerializer();
-            serializer.XMLFileName = Path.Combine(dir, "BuildData.xml");
+            Environment.CurrentDirectory = current;
+            Assert.False(serializer.XMLFileNameGiven);
             serializer.Write(new CDefinitions { Categorydebug = true, Categorynormal = false });
+            Assert.True(File.Exists(Path.Combine(dir, "BuildData.xml")));
 
             CDefinitions read = serializer.Read();
             Assert.True(read.Categorydebug);
