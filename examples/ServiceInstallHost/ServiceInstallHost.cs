@@ -64,10 +64,11 @@ namespace ServiceInstallHost
             MsiEnableLogW(0, logFile, 0);
             if (MsiOpenPackageW(Path.GetFullPath(package), out session) != 0)
                 throw new IOException("Cannot open the package " + package);
+            Session installer = new Session((IntPtr)session);
             foreach (string property in properties)
             {
                 int equals = property.IndexOf('=');
-                new Session((IntPtr)session).Property[property.Substring(0, equals)] = property.Substring(equals + 1);
+                installer.Property[property.Substring(0, equals)] = property.Substring(equals + 1);
             }
             return session;
         }
