@@ -105,7 +105,7 @@ namespace CAFrameworkNS
                 // more '|' field. With three leading fields, the payload becomes the fourth field
                 // that loadSettings reads.
                 session.Property[tokens[1] + tokens[0] + "Deferred"]
-                    = session.Property["CustomActionData"] + "|" + new UTF8Encoding().GetString(stream.GetBuffer());
+                    = session.Property["CustomActionData"] + "|" + new UTF8Encoding().GetString(stream.ToArray());
             }
 
             // Store rollbackRecord
@@ -113,7 +113,7 @@ namespace CAFrameworkNS
                 if (rollbackRecord != null)
                     formatter.Serialize(stream, rollbackRecord);
                 session.Property[tokens[1] + tokens[0] + "Rollback"]
-                    = session.Property["CustomActionData"] + "|" + new UTF8Encoding().GetString(stream.GetBuffer());
+                    = session.Property["CustomActionData"] + "|" + new UTF8Encoding().GetString(stream.ToArray());
             }
         }
 
@@ -133,7 +133,8 @@ namespace CAFrameworkNS
         }
 
         private static String[] tokenizeCAD(Session session) {
-            return session.Property["CustomActionData"].Split('|');
+            // At most four fields: the payload keeps any '|' that the serialized records hold.
+            return session.Property["CustomActionData"].Split(new char[] { '|' }, 4);
         }
 
         public static SettingsRecord loadSettings(Session session) {

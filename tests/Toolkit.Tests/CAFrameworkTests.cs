@@ -130,7 +130,8 @@ namespace Toolkit.Tests
         [Fact]
         public void AddStoresTheAcceptedRowsAndAddDeferredRunsThemNewestFirst()
         {
-            Open("Add", "a=ok", "b=skip", "c=ok");
+            // A '|' in the stored records stays part of the payload.
+            Open("Add", "a=ok", "b=skip", "c|d=ok");
             using (ItemAction action = new ItemAction(session, false))
                 Assert.Equal(MSIError.Success, action.Add());
             Assert.Equal(";CustomActionData;AddItemsDeferred;AddItemsRollback", new Session((IntPtr)session).Property["MsiHiddenProperties"]);
@@ -139,7 +140,7 @@ namespace Toolkit.Tests
             using (ItemAction action = new ItemAction(session, false))
             {
                 Assert.Equal(MSIError.Success, action.AddDeferred());
-                Assert.Equal(new[] { "add: do c", "add: do a" }, action.executed);
+                Assert.Equal(new[] { "add: do c|d", "add: do a" }, action.executed);
             }
             Assert.Contains("Perform(True)", File.ReadAllText(log));
         }
