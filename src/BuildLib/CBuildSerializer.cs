@@ -33,7 +33,7 @@ namespace BuildLib
         {
 
             CDefinitions RetVal = new CDefinitions();
-            if (XMLFileName != "")
+            if (XMLFileNameGiven || File.Exists(XMLFileName))
             {
               using (StreamReader reader = new StreamReader(XMLFileName))
               {

@@ -74,7 +74,7 @@ namespace BuildLib
             while( m_NextParameter < args.Length)
             {
                 string sParamItem = args[m_NextParameter++];
-                sParameterList.Add(sParamItem,sParamItem);
+                sParameterList[sParamItem] = sParamItem;
             }
             return sParameterList;
         }

@@ -32,14 +32,15 @@ namespace BuildLib
 
         static public string getDateString()
         {
+            System.DateTime now = System.DateTime.Now;
             return string.Format("{0} {1:00}.{2:00}.{3:0000} - {4:00}:{5:00}:{6:00}", 
-                System.DateTime.Now.DayOfWeek.ToString(), 
-                System.DateTime.Now.Day, 
-                System.DateTime.Now.Month, 
-                System.DateTime.Now.Year,
-                System.DateTime.Now.Hour,
-                System.DateTime.Now.Minute,
-                System.DateTime.Now.Second
+                now.DayOfWeek.ToString(), 
+                now.Day, 
+                now.Month, 
+                now.Year,
+                now.Hour,
+                now.Minute,
+                now.Second
                 );
                 
         }

@@ -49,7 +49,7 @@ namespace BuildLib
       {
         FileInfo fileInfoToUse = null;
         useMainFile = false;
-        for (int i = 1; i < _NBBackupFiles; i++)
+        for (int i = 1; i <= _NBBackupFiles; i++)
         {
           string filename = string.Format("{0}.{1}.txt", mainFileInfo.FullName, i);
           FileInfo backupLogFileInfo = new FileInfo(filename);
@@ -73,7 +73,9 @@ namespace BuildLib
             }
           }
         }
-        mainFileInfo.CopyTo(fileInfoToUse.FullName, true);
+        // With no backup files the log is restarted without a copy.
+        if (fileInfoToUse != null)
+          mainFileInfo.CopyTo(fileInfoToUse.FullName, true);
       }
       return useMainFile;
     }

@@ -237,7 +237,7 @@ namespace Toolkit.Tests
             program.DoCallBack(() => {
                 LimitedLogger.LogFile = (string)AppDomain.CurrentDomain.GetData("log");
                 LimitedLogger.BackupFilesSize = 10;
-                LimitedLogger.NBBackupFiles = 3;
+                LimitedLogger.NBBackupFiles = 2;
                 LimitedLogger.WriteLine("first");
                 LimitedLogger.WriteLine("second");
                 LimitedLogger.WriteLine("third");
