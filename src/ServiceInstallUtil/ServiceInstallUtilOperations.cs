@@ -10,6 +10,7 @@
 using System;
 using System.IO;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using BuildLib;
 
@@ -142,9 +143,9 @@ namespace ServiceInstallUtil
             string hiddenExeParams = exeParameters;
             // Masking matches only the exact form that GenerateInstallutilInstallArgs produces;
             // for example, /password="pw" becomes /password="******".
-            if (exeParameters.Contains(@"/password=""" + @passwordString + @""""))
+            if (exeParameters.Contains(@"/password=""" + escapeArgument(passwordString) + @""""))
             {
-                hiddenExeParams = hiddenExeParams.Replace(@"/password=""" + @passwordString + @"""", @"/password=""******""");
+                hiddenExeParams = hiddenExeParams.Replace(@"/password=""" + escapeArgument(passwordString) + @"""", @"/password=""******""");
             }
             log("ServiceInstallUtilOperations.Install: Install - exeParameters {0}", hiddenExeParams);
 
@@ -202,14 +203,25 @@ namespace ServiceInstallUtil
         /// </summary>
         public string GenerateInstallutilInstallArgs(string ServiceUsername, string ServicePassword, string exePath)
         {
-            string args = @" /username=""" + @".\" + ServiceUsername + @""""; // without: "ROOT\" Domain-Part
+            string args = @" /username=""" + @".\" + escapeArgument(ServiceUsername) + @""""; // without: "ROOT\" Domain-Part
             if (ServicePassword != "")
             {
-                args = args + @" /password=""" + ServicePassword + @"""";
+                args = args + @" /password=""" + escapeArgument(ServicePassword) + @"""";
             }
             args = args + @" """ + exePath + @"""";
 
             return args;
+        }
+
+        /// <summary>
+        /// Escapes a value for a double-quoted argument: a quote becomes \" and the backslashes
+        /// before a quote or before the closing quote are doubled, so that the argument ends where
+        /// it should.
+        /// </summary>
+        private static string escapeArgument(string value)
+        {
+            value = Regex.Replace(value, @"(\\*)""", @"$1$1\""");
+            return Regex.Replace(value, @"(\\+)\z", "$1$1");
         }
 
         public string GenerateInstallutilUninstallArgs(string exePath)
