@@ -89,10 +89,10 @@ namespace CAFrameworkNS
 
             // tell msi to hide these properties from the log
             addToListProperty(session, "MsiHiddenProperties", "CustomActionData");
-            // Property names join the second and first CustomActionData fields with a suffix: for
-            // data x|y|z the names are yxDeferred and yxRollback.
-            addToListProperty(session, "MsiHiddenProperties", tokens[1] + tokens[0] + "Deferred");
-            addToListProperty(session, "MsiHiddenProperties", tokens[1] + tokens[0] + "Rollback");
+            // Property names join the method and assembly names of CustomActionData with a suffix:
+            // for data x|y|z the names are yxDeferred and yxRollback.
+            addToListProperty(session, "MsiHiddenProperties", tokens[(int)CADTokens.MethodName] + tokens[(int)CADTokens.AssemblyName] + "Deferred");
+            addToListProperty(session, "MsiHiddenProperties", tokens[(int)CADTokens.MethodName] + tokens[(int)CADTokens.AssemblyName] + "Rollback");
 
             // Store actionRecord
             SoapFormatter formatter = new SoapFormatter();
@@ -104,7 +104,7 @@ namespace CAFrameworkNS
                 // The value keeps the whole current CustomActionData and adds the payload as one
                 // more '|' field. With three leading fields, the payload becomes the fourth field
                 // that loadSettings reads.
-                session.Property[tokens[1] + tokens[0] + "Deferred"]
+                session.Property[tokens[(int)CADTokens.MethodName] + tokens[(int)CADTokens.AssemblyName] + "Deferred"]
                     = session.Property["CustomActionData"] + "|" + new UTF8Encoding().GetString(stream.ToArray());
             }
 
@@ -112,7 +112,7 @@ namespace CAFrameworkNS
             using (MemoryStream stream = new MemoryStream()) {
                 if (rollbackRecord != null)
                     formatter.Serialize(stream, rollbackRecord);
-                session.Property[tokens[1] + tokens[0] + "Rollback"]
+                session.Property[tokens[(int)CADTokens.MethodName] + tokens[(int)CADTokens.AssemblyName] + "Rollback"]
                     = session.Property["CustomActionData"] + "|" + new UTF8Encoding().GetString(stream.ToArray());
             }
         }
@@ -145,11 +145,11 @@ namespace CAFrameworkNS
             String[] tokens = tokenizeCAD(session);
             // Returns null when there are fewer than four fields or the fourth is empty, which
             // ends the deferred loop at once.
-            if (tokens.Length >= 4 && tokens[3].Length > 0) {
+            if (tokens.Length > (int)CADTokens.Parameters && tokens[(int)CADTokens.Parameters].Length > 0) {
                 SoapFormatter formatter = new SoapFormatter();
                 formatter.Binder = new CASerializationBinder();
 
-                using (MemoryStream stream = new MemoryStream(new UTF8Encoding().GetBytes(tokens[3]))) {
+                using (MemoryStream stream = new MemoryStream(new UTF8Encoding().GetBytes(tokens[(int)CADTokens.Parameters]))) {
                     return (SettingsRecord)formatter.Deserialize(stream);
                 }
             }
