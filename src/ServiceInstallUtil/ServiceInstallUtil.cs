@@ -20,7 +20,7 @@ namespace ServiceInstallUtil
     /// Holds one row's resolved values for ExecuteRecord. Every field is readonly and is set only
     /// by this constructor, and previous is passed on to the SettingsRecord base.
     /// </summary>
-    [global::System.Serializable]
+    [Serializable]
     internal class ServiceInstallUtilRecord : SettingsRecord
     {
         /// <summary>
@@ -318,7 +318,7 @@ namespace ServiceInstallUtil
                 }
             }
 
-            session.Log(string.Format("ServiceInstallUtil.ExecuteRecord: END.", ""));
+            session.Log("ServiceInstallUtil.ExecuteRecord: END.");
         }
     }
 }

@@ -31,8 +31,7 @@ namespace ServiceInstallUtil
         /// </summary>
         private void log(string s, params object[] args)
         {
-            string temp = string.Format(s, args);
-            logReceiver.log(temp);
+            logReceiver.log(string.Format(s, args));
         }
 
         #region Messaging
@@ -78,14 +77,9 @@ namespace ServiceInstallUtil
 
             try
             {
-                // exctract extension from executeable file name
-                FileInfo info = new FileInfo(binaryFileName);
-                // FileInfo.Extension includes the dot. For example, C:\App\Svc.exe gives .exe, and
-                // the next step turns the path into C:\App\Svc.InstallLog, keeping its case so that
-                // it names the file on a case-sensitive file system too.
-                string ext = info.Extension;
-
-                // generate install log file path and name using extention of executeable
+                // generate install log file path and name from the executeable's: for example,
+                // C:\App\Svc.exe gives C:\App\Svc.InstallLog, keeping its case so that it names
+                // the file on a case-sensitive file system too.
                 logFilePath = Path.ChangeExtension(binaryFileName, extension);
 
                 // A missing log file simply means there is nothing to do; it is not treated as an
