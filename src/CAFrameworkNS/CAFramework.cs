@@ -70,8 +70,8 @@ namespace CAFrameworkNS
         private static void addToListProperty(Session session, String property, String item) {
             // Splits the current value on semicolons and appends the item only when absent: A;B
             // plus C gives A;B;C, while A;B plus B leaves it unchanged.
-            ArrayList presv = new ArrayList(session.Property[property].Split(';'));
-            if (!presv.Contains(item))
+            ArrayList items = new ArrayList(session.Property[property].Split(';'));
+            if (!items.Contains(item))
                 session.Property[property] = session.Property[property] + ";" + item;
         }
 

@@ -145,10 +145,10 @@ namespace ServiceInstallUtil
 
             // installutil.exe is taken from the directory of the runtime this code is running on.
             string runtimeDirectory = System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory();
-            string programNameThis = Path.Combine (runtimeDirectory, ServiceInstallUtilDeclarations.InstallutilName);
+            string installutilPath = Path.Combine (runtimeDirectory, ServiceInstallUtilDeclarations.InstallutilName);
             CExeManager exeManager = new CExeManager();
             // Any non-zero return is treated as failure below.
-            int iReturn = exeManager.StartExe (runtimeDirectory, programNameThis, exeParameters);
+            int iReturn = exeManager.StartExe (runtimeDirectory, installutilPath, exeParameters);
 
             // Whatever gone wrong (success/not success) DELETE the logfile right after Installutil
             DeleteInstallUtilLogFile(exeFileName);
@@ -157,12 +157,12 @@ namespace ServiceInstallUtil
             // installutil.
             if (iReturn != 0)
             {
-                throw new CBuildException(string.Format("ServiceInstallUtilOperations.Install: Running the program '{0}' failed: '{1}' - outputs: '{2}'.", programNameThis, exeManager.StandardErrors, exeManager.StandardOutputs), "");
+                throw new CBuildException(string.Format("ServiceInstallUtilOperations.Install: Running the program '{0}' failed: '{1}' - outputs: '{2}'.", installutilPath, exeManager.StandardErrors, exeManager.StandardOutputs), "");
             }
 
-            if (!File.Exists(programNameThis))
+            if (!File.Exists(installutilPath))
             {
-                throw new CBuildException(string.Format("ServiceInstallUtilOperations.Install: Running the program {0} failed (executeable not available): {1} ", programNameThis, exeManager.StandardOutputs+exeManager.StandardErrors),"");
+                throw new CBuildException(string.Format("ServiceInstallUtilOperations.Install: Running the program {0} failed (executeable not available): {1} ", installutilPath, exeManager.StandardOutputs+exeManager.StandardErrors),"");
             }
         }
 
@@ -175,18 +175,18 @@ namespace ServiceInstallUtil
             log("ServiceInstallUtilOperations.UnInstall: Uninstall - exeParameters {0}", exeParameters);
 
             string runtimeDirectory = System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory();
-            string programNameThis = Path.Combine (runtimeDirectory, ServiceInstallUtilDeclarations.InstallutilName);
+            string installutilPath = Path.Combine (runtimeDirectory, ServiceInstallUtilDeclarations.InstallutilName);
             CExeManager exeManager = new CExeManager();
-            int iReturn = exeManager.StartExe (runtimeDirectory, programNameThis, exeParameters);
+            int iReturn = exeManager.StartExe (runtimeDirectory, installutilPath, exeParameters);
 
             if (iReturn != 0)
             {
-                throw new CBuildException(string.Format("ServiceInstallUtilOperations.UnInstall: Running the program '{0}' failed: '{1}' - outputs: '{2}'.", programNameThis, exeManager.StandardErrors, exeManager.StandardOutputs), "");
+                throw new CBuildException(string.Format("ServiceInstallUtilOperations.UnInstall: Running the program '{0}' failed: '{1}' - outputs: '{2}'.", installutilPath, exeManager.StandardErrors, exeManager.StandardOutputs), "");
             }
 
-            if (!File.Exists(programNameThis))
+            if (!File.Exists(installutilPath))
             {
-                throw new CBuildException(string.Format("ServiceInstallUtilOperations.UnInstall: Running the program {0} failed (executeable not available): {1} ", programNameThis, exeManager.StandardOutputs+exeManager.StandardErrors),"");
+                throw new CBuildException(string.Format("ServiceInstallUtilOperations.UnInstall: Running the program {0} failed (executeable not available): {1} ", installutilPath, exeManager.StandardOutputs+exeManager.StandardErrors),"");
             }
         }
 
